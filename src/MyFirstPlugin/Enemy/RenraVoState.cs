@@ -1,0 +1,12 @@
+namespace RenraVo;
+
+internal enum BrackenState
+{
+    SpawnIntro,
+    Stalk,
+    Evade,
+    Anger,
+    Kill,
+    CarryHead,
+    Cooldown
+}

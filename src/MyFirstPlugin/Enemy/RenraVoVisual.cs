@@ -1,0 +1,11 @@
+namespace RenraVo;
+
+internal enum BrackenVisualState
+{
+    Spawn,
+    Stalk,
+    Evade,
+    Anger,
+    Kill,
+    Stunned
+}
