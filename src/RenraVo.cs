@@ -1,8 +1,6 @@
 #nullable disable
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
-using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
 using REPOLib.Modules;

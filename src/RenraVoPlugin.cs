@@ -53,6 +53,7 @@ internal sealed partial class BrackenTemplateBootstrap : MonoBehaviour
 
         _templateContainer = new GameObject(TemplateContainerName);
         _templateContainer.hideFlags = HideFlags.HideAndDontSave;
+        TemplateInstanceIds.Add(_templateContainer.GetInstanceID());
         DontDestroyOnLoad(_templateContainer);
         _templateContainer.SetActive(false);
         return _templateContainer;
@@ -187,6 +188,18 @@ internal sealed partial class BrackenTemplateBootstrap : MonoBehaviour
 
         parentPhotonView.ObservedComponents = new List<Component> { enemyParent };
         childPhotonView.ObservedComponents = new List<Component> { enemy, brain };
+    }
+
+    private bool TryResolveCore(out EnemyParent enemyParent, out Enemy enemy, out EnemyStateSpawn stateSpawn, out PhotonView parentPhotonView, out PhotonView childPhotonView, out Transform center)
+    {
+        var enemyRoot = transform.Find($"{EnableObjectName}/{EnemyObjectName}");
+        enemyParent = GetComponent<EnemyParent>();
+        parentPhotonView = GetComponent<PhotonView>();
+        enemy = enemyRoot?.GetComponent<Enemy>()!;
+        stateSpawn = enemyRoot?.GetComponent<EnemyStateSpawn>()!;
+        childPhotonView = enemyRoot?.GetComponent<PhotonView>()!;
+        center = enemyRoot?.Find(CenterObjectName)!;
+        return enemyParent != null && parentPhotonView != null && enemy != null && stateSpawn != null && childPhotonView != null && center != null;
     }
 
     private static EnemyNavMeshAgent EnsureRuntimeNavMeshAgent(Enemy enemy)
@@ -340,7 +353,7 @@ internal sealed class RenraVoPlugin : BaseUnityPlugin
         enemyContent.name = "EnemyContentRenraVo";
         EnemySetupField.SetValue(enemyContent, setup);
         SpawnObjectsField.SetValue(enemyContent, new List<GameObject> { template });
-        Modules.Enemies.RegisterEnemy(enemyContent);
+        REPOLib.Modules.Enemies.RegisterEnemy(enemyContent);
 
         _registered = true;
         Logger.LogInfo("Registered RenraVo through REPOLib.");

@@ -7,5 +7,6 @@ internal enum BrackenVisualState
     Evade,
     Anger,
     Kill,
-    Stunned
+    Stunned,
+    Idle
 }
