@@ -78,10 +78,11 @@ public sealed class StandInLevel
     }
 
     // The enemy director copies the registered prefab at a level point and spawns it.
+    public static GameObject RegisteredPrefab => Enemies.RegisteredEnemies.Single(e => e.name == "Enemy - RenraVo").spawnObjects[0].Prefab;
+
     public static GameObject SpawnRenraVo(Vector3 position)
     {
-        var setup = Enemies.RegisteredEnemies.Single(e => e.name == "Enemy - RenraVo");
-        var copy = Object.Instantiate(setup.spawnObjects[0].Prefab, position, Quaternion.identity);
+        var copy = Object.Instantiate(RegisteredPrefab, position, Quaternion.identity);
         copy.GetComponent<EnemyParent>().Spawn();
         return copy;
     }

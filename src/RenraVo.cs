@@ -188,7 +188,7 @@ internal sealed class BrackenAudioController : MonoBehaviour
     {
         _angerTargetVolume = 0f;
         _movementTargetVolume = 0f;
-        if (_oneShotSource.isPlaying)
+        if (_built && _oneShotSource.isPlaying)
             _oneShotSource.Stop();
     }
 

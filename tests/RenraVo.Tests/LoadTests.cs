@@ -1,6 +1,7 @@
 using System.Linq;
 using HarmonyLib;
 using Photon.Pun;
+using RenraVo.Example;
 using REPOLib.Modules;
 using UnityEngine;
 using Xunit;
@@ -18,8 +19,6 @@ public sealed class LoadTests : SceneTest
 
     public LoadTests(PluginFixture fixture) : base(fixture) { }
 
-    private static GameObject Template => Enemies.RegisteredEnemies.Single(e => e.name == "Enemy - RenraVo").spawnObjects.Single().Prefab;
-
     [Fact]
     public void Load_RegistersTheEnemyThroughREPOLib_WithItsTemplateWiredAndGuarded()
     {
@@ -30,7 +29,8 @@ public sealed class LoadTests : SceneTest
 
         var setup = Enemies.RegisteredEnemies.Single(e => e.name == "Enemy - RenraVo");
         Assert.Equal(100f, setup.rarityPreset.chance);
-        var template = Template;
+        var template = StandInLevel.RegisteredPrefab;
+        Assert.Single(setup.spawnObjects);
         Assert.Equal("RenraVoPrefab", template.name);
         Assert.False(template.transform.parent.gameObject.activeSelf);
         var enemyRoot = template.transform.Find("EnableObject/BrackenEnemy");
@@ -53,10 +53,10 @@ public sealed class LoadTests : SceneTest
     public void Guards_KeepTheGameOffTheTemplate_ButLetItRunOnACopy()
     {
         var awake = AccessTools.Method(typeof(EnemyParent), "Awake");
-        awake.Invoke(Template.GetComponent<EnemyParent>(), null);
-        Assert.Equal(EnemyState.Spawn, EnemyOf(Template).CurrentState);
+        awake.Invoke(StandInLevel.RegisteredPrefab.GetComponent<EnemyParent>(), null);
+        Assert.Equal(EnemyState.Spawn, EnemyOf(StandInLevel.RegisteredPrefab).CurrentState);
 
-        var copy = Object.Instantiate(Template, Vector3.zero, Quaternion.identity);
+        var copy = Object.Instantiate(StandInLevel.RegisteredPrefab, Vector3.zero, Quaternion.identity);
         Assert.Equal(EnemyState.Despawn, EnemyOf(copy).CurrentState);
     }
 }
