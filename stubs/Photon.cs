@@ -10,13 +10,8 @@ namespace Photon.Realtime
 {
     public sealed class Player
     {
-        public Player(int actorNumber, bool isMasterClient)
-        {
-            ActorNumber = actorNumber;
-            IsMasterClient = isMasterClient;
-        }
+        public Player(bool isMasterClient) => IsMasterClient = isMasterClient;
 
-        public int ActorNumber { get; }
         public bool IsMasterClient { get; }
     }
 }

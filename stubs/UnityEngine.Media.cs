@@ -48,10 +48,7 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.Networking
 {
-    public sealed class UnityWebRequestAsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public sealed class UnityWebRequestAsyncOperation { }
 
     public sealed class UnityWebRequest : IDisposable
     {
@@ -79,7 +76,7 @@ namespace UnityEngine.Networking
                 error = ex.Message;
             }
 
-            return new UnityWebRequestAsyncOperation { webRequest = this };
+            return new UnityWebRequestAsyncOperation();
         }
 
         public void Dispose() => data = null;

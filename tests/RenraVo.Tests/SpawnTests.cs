@@ -35,7 +35,9 @@ public sealed class SpawnTests : SceneTest
         Assert.Equal(new Component[] { enemy, brain }, enemy.PhotonView.ObservedComponents);
         Assert.Equal(EnemyState.Spawn, enemy.CurrentState);
 
-        Assert.True(RunUntil(() => enemy.CurrentState == EnemyState.Sneak, 2f));
+        EngineLoop.Run(1.4f);
+        Assert.Equal(EnemyState.Spawn, enemy.CurrentState);
+        Assert.True(RunUntil(() => enemy.CurrentState == EnemyState.Sneak, 0.2f));
         var template = StandInLevel.RegisteredPrefab;
         Assert.Null(template.transform.Find("EnableObject/BrackenEnemy").GetComponent<BrackenFlowermanBrain>());
         Assert.Equal(EnemyState.Spawn, EnemyOf(template).CurrentState);

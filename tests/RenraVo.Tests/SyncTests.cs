@@ -9,7 +9,7 @@ namespace RenraVo.Tests;
 
 public sealed class SyncTests : SceneTest
 {
-    private static readonly PhotonMessageInfo FromMaster = new(new Player(1, true));
+    private static readonly PhotonMessageInfo FromMaster = new(new Player(true));
 
     public SyncTests(PluginFixture fixture) : base(fixture) { }
 
@@ -48,7 +48,7 @@ public sealed class SyncTests : SceneTest
         Assert.True(RunUntil(() => master.CurrentState == EnemyState.Sneak, 2f, () => StandInLevel.Steer(player, master, false, false)));
         EngineLoop.Step(Frame);
 
-        client.PhotonView.Deserialize(master.PhotonView.Serialize(FromMaster), new PhotonMessageInfo(new Player(2, false)));
+        client.PhotonView.Deserialize(master.PhotonView.Serialize(FromMaster), new PhotonMessageInfo(new Player(false)));
 
         var clientBrain = client.GetComponent<BrackenFlowermanBrain>();
         Assert.Equal(-1, Private<int>(clientBrain, "_networkTargetViewId"));
