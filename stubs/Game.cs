@@ -75,21 +75,19 @@ public class Enemy : MonoBehaviour
     public Transform KillLookAtTransform;
     public Transform CustomValuableSpawnTransform;
     public EnemyState CurrentState;
-    public EnemyState PreviousState;
 
     private void Awake()
     {
         MasterClient = !GameManager.Multiplayer() || PhotonNetwork.IsMasterClient;
     }
 
+    // The game's own per-frame upkeep of an enemy is not part of the stand-in.
     private void Start()
     {
-        PreviousState = CurrentState;
     }
 
     private void Update()
     {
-        PreviousState = CurrentState;
     }
 
     public bool IsStunned() => HasStateStunned && StateStunned.stunTimer > 0f;
