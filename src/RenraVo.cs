@@ -181,6 +181,7 @@ internal sealed class BrackenAudioController : MonoBehaviour
             return;
 
         _oneShotSource.pitch = UnityEngine.Random.Range(0.97f, 1.03f);
+        _oneShotSource.volume = 1f;
         _oneShotSource.PlayOneShot(_oneShotSource.clip, 1f);
     }
 

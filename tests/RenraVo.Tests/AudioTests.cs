@@ -44,6 +44,7 @@ public sealed class AudioTests : SceneTest
 
         Assert.True(RunUntil(() => player.deadSet, 3f));
         Assert.True(crack.isPlaying);
+        Assert.Equal(1f, crack.volume);
         Assert.True(RunUntil(() => !anger.isPlaying, 1f));
 
         level.Generator.Generated = false;
