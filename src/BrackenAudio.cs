@@ -1,15 +1,10 @@
 #nullable disable
-using BepInEx;
 using BepInEx.Logging;
-using HarmonyLib;
-using Photon.Pun;
-using REPOLib.Modules;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.Audio;
 using UnityEngine.Networking;
 

@@ -83,7 +83,7 @@ internal static class RepoEnemyAccess
 
     internal static void SetStateSpawn(Enemy enemy, EnemyStateSpawn? stateSpawn)
     {
-        EnemyStateSpawnRef(enemy) = stateSpawn!;
+        EnemyStateSpawnRef(enemy) = stateSpawn;
     }
 
     internal static void SetHasStateSpawn(Enemy enemy, bool value)
@@ -113,7 +113,7 @@ internal static class RepoEnemyAccess
 
     internal static void SetTargetPlayerAvatar(Enemy enemy, PlayerAvatar player)
     {
-        EnemyTargetPlayerAvatarRef(enemy) = player!;
+        EnemyTargetPlayerAvatarRef(enemy) = player;
     }
 
     internal static void SetTargetPlayerViewId(Enemy enemy, int viewId)
@@ -139,12 +139,12 @@ internal static class RepoEnemyAccess
 
     internal static void SetStateSpawnEnemy(EnemyStateSpawn stateSpawn, Enemy? enemy)
     {
-        EnemyStateSpawnEnemyRef(stateSpawn) = enemy!;
+        EnemyStateSpawnEnemyRef(stateSpawn) = enemy;
     }
 
     internal static void SetStateStunnedEnemy(EnemyStateStunned stateStunned, Enemy? enemy)
     {
-        EnemyStateStunnedEnemyRef(stateStunned) = enemy!;
+        EnemyStateStunnedEnemyRef(stateStunned) = enemy;
     }
 
     internal static bool IsDisabled(PlayerAvatar player)
