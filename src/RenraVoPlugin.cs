@@ -1,21 +1,17 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using Photon.Pun;
-using REPOLib;
 using REPOLib.Objects.Sdk;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Events;
-using UnityEngine.Networking;
 
 namespace RenraVo;
 
-[UnityEngine.DefaultExecutionOrder(-100)]
+[DefaultExecutionOrder(-100)]
 internal sealed partial class BrackenTemplateBootstrap : MonoBehaviour
 {
     private const string EnableObjectName = "EnableObject";
@@ -29,7 +25,7 @@ internal sealed partial class BrackenTemplateBootstrap : MonoBehaviour
     internal static GameObject CreateTemplate(ManualLogSource log)
     {
         var templateContainer = EnsureTemplateContainer();
-        var prefab = new GameObject("RenraVoPrefab")
+        var prefab = new GameObject(RenraVoPlugin.TemplatePrefabName)
         {
             layer = ResolveLayer("Enemy")
         };
