@@ -134,7 +134,7 @@ internal sealed class BrackenShadowVisual : MonoBehaviour
         var moveLerp = Mathf.Clamp01(new Vector2(localVelocity.x, localVelocity.z).magnitude / 6.5f);
         var pulse = Time.time * Mathf.Lerp(2f, 7.5f, moveLerp);
         var sin = Mathf.Sin(pulse);
-        var cos = Mathf.Sin(pulse + Mathf.PI);
+        var oppositeSin = Mathf.Sin(pulse + Mathf.PI);
         var crouch = state == BrackenVisualState.Stalk || state == BrackenVisualState.Evade || state == BrackenVisualState.Idle ? 1f : 0f;
         var anger = state == BrackenVisualState.Anger ? 1f : 0f;
         var kill = state == BrackenVisualState.Kill ? 1f : 0f;
@@ -154,10 +154,10 @@ internal sealed class BrackenShadowVisual : MonoBehaviour
         var legStride = Mathf.Lerp(8f, 34f, moveLerp) + anger * 10f;
         _leftUpperArm.localRotation = Quaternion.Euler(sin * armStride - 36f - kill * 28f, 0f, -18f);
         _leftLowerArm.localRotation = Quaternion.Euler(-28f - kill * 52f, 0f, 0f);
-        _rightUpperArm.localRotation = Quaternion.Euler(cos * armStride - 36f - kill * 28f, 0f, 18f);
+        _rightUpperArm.localRotation = Quaternion.Euler(oppositeSin * armStride - 36f - kill * 28f, 0f, 18f);
         _rightLowerArm.localRotation = Quaternion.Euler(-28f - kill * 52f, 0f, 0f);
-        _leftUpperLeg.localRotation = Quaternion.Euler(cos * legStride, 0f, -2f);
-        _leftLowerLeg.localRotation = Quaternion.Euler(Mathf.Max(0f, -cos) * 26f + crouch * 8f, 0f, 0f);
+        _leftUpperLeg.localRotation = Quaternion.Euler(oppositeSin * legStride, 0f, -2f);
+        _leftLowerLeg.localRotation = Quaternion.Euler(Mathf.Max(0f, -oppositeSin) * 26f + crouch * 8f, 0f, 0f);
         _rightUpperLeg.localRotation = Quaternion.Euler(sin * legStride, 0f, 2f);
         _rightLowerLeg.localRotation = Quaternion.Euler(Mathf.Max(0f, -sin) * 26f + crouch * 8f, 0f, 0f);
 
