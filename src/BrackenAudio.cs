@@ -220,7 +220,7 @@ internal sealed class BrackenAudioController : MonoBehaviour
         _angerLoopSource.clip = BrackenAudioBank.AngerClip;
         _movementLoopSource.clip = BrackenAudioBank.ScurryClip;
         _oneShotSource.clip = BrackenAudioBank.CrackClip;
-        _clipsAssigned = true;
+        _clipsAssigned = BrackenAudioBank.Loaded;
     }
 
     private void EnsureAudioRouting()

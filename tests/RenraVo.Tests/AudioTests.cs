@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using RenraVo.Example;
 using UnityEngine;
 using Xunit;
@@ -50,5 +51,30 @@ public sealed class AudioTests : SceneTest
         level.Generator.Generated = false;
         EngineLoop.Step(Frame);
         Assert.False(crack.isPlaying);
+    }
+
+    [Fact]
+    public void Clips_ThatLoadAfterACopyIsBuilt_AreStillAssignedToIt()
+    {
+        var crackClip = BrackenAudioBank.CrackClip;
+        var crackProperty = typeof(BrackenAudioBank).GetProperty(nameof(BrackenAudioBank.CrackClip), BindingFlags.Static | BindingFlags.NonPublic)!;
+        var loaded = typeof(BrackenAudioBank).GetField("_loaded", BindingFlags.Static | BindingFlags.NonPublic)!;
+        crackProperty.SetValue(null, null);
+        loaded.SetValue(null, false);
+        try
+        {
+            StandInLevel.Generate();
+            var enemy = EnemyOf(StandInLevel.SpawnRenraVo(Vector3.zero));
+            Assert.True(RunUntil(() => enemy.transform.Find("BrackenCrack") != null, 2f));
+            crackProperty.SetValue(null, crackClip);
+            loaded.SetValue(null, true);
+            EngineLoop.Step(Frame);
+            Assert.Same(crackClip, enemy.transform.Find("BrackenCrack").GetComponent<AudioSource>().clip);
+        }
+        finally
+        {
+            crackProperty.SetValue(null, crackClip);
+            loaded.SetValue(null, true);
+        }
     }
 }
