@@ -126,6 +126,16 @@ internal sealed class BrackenShadowVisual : MonoBehaviour
         _built = true;
     }
 
+    private void OnDestroy()
+    {
+        if (!_built)
+            return;
+
+        UnityEngine.Object.Destroy(_shadowMaterial);
+        UnityEngine.Object.Destroy(_eyeMaterial);
+        UnityEngine.Object.Destroy(_mistMaterial);
+    }
+
     internal void UpdatePose(BrackenVisualState state, Vector3 localVelocity, Transform lookTarget, bool stareDown)
     {
         if (!_built)

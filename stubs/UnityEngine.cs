@@ -64,7 +64,7 @@ namespace UnityEngine
                     break;
                 case Component component:
                     component.gameObject.components.Remove(component);
-                    component.destroyed = true;
+                    component.Release();
                     break;
                 default:
                     obj.destroyed = true;
@@ -260,7 +260,7 @@ namespace UnityEngine
         {
             destroyed = true;
             All.Remove(this);
-            components.ForEach(c => c.destroyed = true);
+            components.ForEach(c => c.Release());
             foreach (Transform child in transform)
             {
                 child.gameObject.MarkDestroyed();
@@ -277,6 +277,17 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+
+        // As in Unity, a component that woke hears OnDestroy when it goes.
+        internal void Release()
+        {
+            if (awoken && !destroyed)
+            {
+                EngineLoop.Call(this, "OnDestroy");
+            }
+
+            destroyed = true;
+        }
 
         internal void Wake()
         {

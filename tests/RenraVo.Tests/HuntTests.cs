@@ -81,6 +81,10 @@ public sealed class HuntTests : SceneTest
         enemy.StateStunned.stunTimer = 1f;
         EngineLoop.Step(Frame);
         Assert.InRange(-Hips(enemy).forward.y, 0.65f, 0.75f);
+
+        var material = root.Find("Hips/Chest/Torso").GetComponent<MeshRenderer>().sharedMaterial;
+        UnityEngine.Object.Destroy(enemy.transform.root.gameObject);
+        Assert.True(material == null);
     }
 
     [Fact]
